@@ -1,0 +1,63 @@
+using System;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+using System.Timers;
+using System.Globalization;
+
+namespace WhitelistRemove
+{
+    [HarmonyPatch]
+    internal static class PeerSeenPatches
+    {
+        // ZNet.RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
+        private static void ZNet_RPC_PeerInfo_Postfix(ZNet __instance, ZRpc rpc)
+        {
+            // Any exception is dropped so a failure here never disturbs the connection handshake.
+            try
+            {
+                if (__instance == null) return;
+                // Clients return here, so only the server records players.
+                if (!__instance.IsServer()) return;
+
+                var peers = __instance.GetPeers();
+                for (int i = 0; i < peers.Count; i++)
+                {
+                    var p = peers[i];
+                    if (p == null) continue;
+                    // Only the peer whose connection sent this message is handled; the first match
+                    // ends the loop whichever way it goes.
+                    if (p.m_rpc != rpc) continue;
+
+                    var sock = p.m_socket;
+                    if (sock == null) return;
+
+                    var hostName = (sock.GetHostName() ?? string.Empty).Trim();
+                    if (hostName.Length == 0) return;
+
+                    // Some peers may include "hostname:port" style; strip anything after ':' for safety
+                    var colon = hostName.IndexOf(':');
+                    if (colon >= 0) hostName = hostName.Substring(0, colon).Trim();
+
+                    ulong sid;
+                    // NumberStyles.None accepts only plain digits, so signs, spaces or hex make
+                    // the parse fail and nothing is recorded; zero is treated as no ID.
+                    if (ulong.TryParse(hostName, NumberStyles.None, CultureInfo.InvariantCulture, out sid) && sid != 0UL)
+                    {
+                        SeenStore.MarkSeenNow(sid);
+                    }
+
+                    return;
+                }
+            }
+            catch
+            {
+                // swallow
+            }
+        }
+    }
+}
