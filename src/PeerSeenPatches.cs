@@ -48,7 +48,7 @@ namespace WhitelistRemove
                     // the parse fail and nothing is recorded; zero is treated as no ID.
                     if (ulong.TryParse(hostName, NumberStyles.None, CultureInfo.InvariantCulture, out sid) && sid != 0UL)
                     {
-                        SeenStore.MarkSeenNow(sid);
+                        SeenStore.SetLastSeen(sid, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     }
 
                     return;
