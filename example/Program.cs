@@ -1,9 +1,9 @@
 // The start: plays the host's part (the plugin loader and the game server) so the plugin runs.
 // dotnet run --project example -- <server-folder> [steamId ...]
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using UnityEngine;
 using WhitelistRemove;
@@ -16,14 +16,12 @@ Utils.SaveDataPath = serverFolder;
 WhitelistRemovePlugin plugin = MonoBehaviour.AddComponent<WhitelistRemovePlugin>();
 ZNet.StartAsServer = true;
 ZNet network = MonoBehaviour.AddComponent<ZNet>();
-var players = new List<ZNetPeer>();
 for (int i = 1; i < args.Length; i++)
 {
     var peer = new ZNetPeer(new NamedSocket(args[i]));
     network.GetPeers().Add(peer);
     network.RPC_PeerInfo(peer.m_rpc);
     network.RPC_CharacterID(peer.m_rpc, new ZDOID(i));
-    players.Add(peer);
 }
 
 Console.WriteLine("Server running; press Enter to stop.");
@@ -35,7 +33,7 @@ while (!stop.Wait(100))
     clock.Restart();
 }
 
-foreach (ZNetPeer peer in players) network.Disconnect(peer);
+foreach (ZNetPeer peer in network.GetPeers().ToArray()) network.Disconnect(peer);
 MonoBehaviour.Destroy(network);
 MonoBehaviour.Destroy(plugin);
 return 0;
