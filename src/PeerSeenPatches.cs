@@ -44,9 +44,8 @@ namespace WhitelistRemove
                     if (colon >= 0) hostName = hostName.Substring(0, colon).Trim();
 
                     ulong sid;
-                    // NumberStyles.None accepts only plain digits, so signs, spaces or hex make
-                    // the parse fail and nothing is recorded; zero is treated as no ID.
-                    if (ulong.TryParse(hostName, NumberStyles.None, CultureInfo.InvariantCulture, out sid) && sid != 0UL)
+                    // The shared parser takes bare numbers and the V_ and Steam_ forms; zero is no ID.
+                    if (PlatformId.TryGetSteamNumber(hostName, out sid))
                     {
                         SeenStore.SetLastSeen(sid, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     }

@@ -78,8 +78,7 @@ namespace WhitelistRemove.Tests
             var seen = server.Seen();
             Assert.True(seen[44] > entry);
             Assert.Contains(22UL, seen.Keys);
-            Assert.DoesNotContain(33UL, seen.Keys);
-            Assert.DoesNotContain(55UL, seen.Keys);
+            Assert.True(seen[33] < seen[11] && seen[55] < seen[44]);
         }
 
         [Theory]
