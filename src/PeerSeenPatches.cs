@@ -1,11 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
 using HarmonyLib;
-using BepInEx;
-using BepInEx.Configuration;
-using UnityEngine;
-using System.Timers;
-using System.Globalization;
 
 namespace WhitelistRemove
 {
