@@ -21,27 +21,26 @@ namespace WhitelistRemove
                 var peers = __instance.GetPeers();
                 for (int i = 0; i < peers.Count; i++)
                 {
-                    var p = peers[i];
-                    if (p == null) continue;
+                    var peer = peers[i];
+                    if (peer == null) continue;
                     // Only the peer whose connection sent this message is handled; the first match
                     // ends the loop whichever way it goes.
-                    if (p.m_rpc != rpc) continue;
+                    if (peer.m_rpc != rpc) continue;
 
-                    var sock = p.m_socket;
-                    if (sock == null) return;
+                    var socket = peer.m_socket;
+                    if (socket == null) return;
 
-                    var hostName = (sock.GetHostName() ?? string.Empty).Trim();
+                    var hostName = (socket.GetHostName() ?? string.Empty).Trim();
                     if (hostName.Length == 0) return;
 
                     // Some peers may include "hostname:port" style; strip anything after ':' for safety
                     var colon = hostName.IndexOf(':');
                     if (colon >= 0) hostName = hostName.Substring(0, colon).Trim();
 
-                    ulong sid;
                     // The shared parser takes bare numbers and the V_ and Steam_ forms; zero is no ID.
-                    if (PlatformId.TryGetSteamNumber(hostName, out sid))
+                    if (PlatformId.TryGetSteamNumber(hostName, out ulong steamId))
                     {
-                        SeenStore.SetLastSeen(sid, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                        SeenStore.SetLastSeen(steamId, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     }
 
                     return;
