@@ -135,8 +135,7 @@ namespace WhitelistRemove
                     }
                     json.AppendLine();
                     json.AppendLine("}");
-                    string text = json.ToString();
-                    FileIoRetry.AtomicWriteText(path, text);
+                    FileIoRetry.AtomicWriteText(path, json.ToString());
                     return true;
                 }
                 catch (Exception ex)
