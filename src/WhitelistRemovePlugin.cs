@@ -98,7 +98,7 @@ namespace WhitelistRemove
             return length <= 0 ? string.Empty : trimmed.Substring(0, length);
         }
 
-    private IEnumerator RunScanOnceCoroutine()
+        private IEnumerator RunScanOnceCoroutine()
         {
             if (_session == null || !_session.IsServer() || !CE_Enable.Value) yield break;
             // The seen store must be loaded before any decision; if it cannot be loaded nobody is
@@ -109,8 +109,8 @@ namespace WhitelistRemove
             if (string.IsNullOrWhiteSpace(whitelistName)) yield break;
             var saveDataPath = Utils.GetSaveDataPath((FileHelpers.FileSource)2);
             if (string.IsNullOrWhiteSpace(saveDataPath)) yield break;
-            string whitelistPath = System.IO.Path.Combine(saveDataPath, whitelistName);
-            if (!System.IO.File.Exists(whitelistPath)) yield break;
+            string whitelistPath = Path.Combine(saveDataPath, whitelistName);
+            if (!File.Exists(whitelistPath)) yield break;
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             float threshold = CE_InactiveThresholdSeconds.Value;
             if (float.IsNaN(threshold) || float.IsInfinity(threshold))
@@ -122,13 +122,13 @@ namespace WhitelistRemove
             // at once; fractions are truncated, e.g. 259200.7 becomes 259200.
             long thresholdSeconds = (long)Mathf.Max(1f, threshold);
             HashSet<ulong> online = OnlineSnapshot.GetOnlineSteamIds(_session);
-            bool stateChanged = false;
-            // Online players are stamped first so they always count as fresh; stateChanged forces
+            bool seenChanged = false;
+            // Online players are stamped first so they always count as fresh; seenChanged forces
             // a save whenever anyone is online.
             foreach (ulong onlineId in online)
             {
                 SeenStore.SetLastSeen(onlineId, now);
-                stateChanged = true;
+                seenChanged = true;
             }
             string[] originalLines = Array.Empty<string>();
             bool originalLoaded = false;
@@ -139,7 +139,7 @@ namespace WhitelistRemove
                 bool shouldRetry = false;
                 try
                 {
-                    originalLines = System.IO.File.ReadAllLines(whitelistPath, System.Text.Encoding.UTF8);
+                    originalLines = File.ReadAllLines(whitelistPath, Encoding.UTF8);
                     originalLoaded = true;
                     break;
                 }
@@ -185,7 +185,6 @@ namespace WhitelistRemove
             }
             if (originalByLine.Count == 0) yield break;
 
-            bool seenChanged = stateChanged;
             int removedCount = 0;
             var removedEntries = new Dictionary<ulong, long>();
             var keepTokens = new HashSet<string>(StringComparer.Ordinal);
@@ -261,7 +260,7 @@ namespace WhitelistRemove
                     // Every check is repeated before each write attempt, because the retry pause
                     // gives players and other writers time to change things.
                     if (_session == null || !CE_Enable.Value) break;
-                    string[] currentOnDisk = System.IO.File.ReadAllLines(whitelistPath, System.Text.Encoding.UTF8);
+                    string[] currentOnDisk = File.ReadAllLines(whitelistPath, Encoding.UTF8);
                     // Any edit to the file since it was read cancels this round, so lines added or
                     // removed by others are never overwritten by a stale copy.
                     if (!currentOnDisk.SequenceEqual(originalLines)) { Logger.LogInfo("Whitelist changed during the scan; removal postponed."); break; }
