@@ -27,18 +27,9 @@ namespace WhitelistRemove
                     // ends the loop whichever way it goes.
                     if (peer.m_rpc != rpc) continue;
 
-                    var socket = peer.m_socket;
-                    if (socket == null) return;
-
-                    var hostName = (socket.GetHostName() ?? string.Empty).Trim();
-                    if (hostName.Length == 0) return;
-
-                    // Some peers may include "hostname:port" style; strip anything after ':' for safety
-                    var colon = hostName.IndexOf(':');
-                    if (colon >= 0) hostName = hostName.Substring(0, colon).Trim();
-
-                    // The shared parser takes bare numbers and the V_ and Steam_ forms; zero is no ID.
-                    if (PlatformId.TryGetSteamNumber(hostName, out ulong steamId))
+                    // The shared peer parser drops a ":port" suffix and takes bare numbers and the V_
+                    // and Steam_ forms; a missing socket, an empty host name or zero gives no ID.
+                    if (PlatformId.TryGetSteamId(peer, out ulong steamId))
                     {
                         SeenStore.SetLastSeen(steamId, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                     }
